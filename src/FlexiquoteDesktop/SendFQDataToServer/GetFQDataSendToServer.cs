@@ -56,7 +56,7 @@ namespace SendDailyFQData
                 logger.FileName = "SendFqDataToServer.log";
                 logger.RecordMessage("Getting Token From Server: " + DateTime.Today.ToString(),Log.MessageType.Normal);
                 string key = getkey.Username;
-                string url = string.Format("https://www.panel-host.example/AuditTrailApi/v1/auth/paneltoken?authToken={0}",key);            
+                string url = string.Format("{0}/AuditTrailApi/v1/auth/paneltoken?authToken={1}",FlexiquoteConnection.PanelUrl,key);            
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.ContentType = "application/json";
                 req.Method = "GET";
@@ -97,7 +97,7 @@ namespace SendDailyFQData
                 {
                     logger.RecordMessage("Sending FlexiQuote To Server: " + DateTime.Today.ToString(),Log.MessageType.Normal);
                     token = token.Replace("\"", "");
-                    url = string.Format("https://www.panel-host.example/AuditTrailApi/v1/panel/testjwt");
+                    url = string.Format("{0}/AuditTrailApi/v1/panel/testjwt",FlexiquoteConnection.PanelUrl);
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                     req.Method = "GET";
                     req.Headers.Add("Authorization", "Bearer " + token);
@@ -228,7 +228,7 @@ namespace SendDailyFQData
                         StreamReader jsonReader = new StreamReader(mStream);
                         string msg = jsonReader.ReadToEnd().ToString().Replace("\\","");
                         byte[] bufferOuput = Encoding.UTF8.GetBytes(msg);
-                        url = string.Format("https://www.panel-host.example/AuditTrailApi/v1/panel/paneldata");
+                        url = string.Format("{0}/AuditTrailApi/v1/panel/paneldata",FlexiquoteConnection.PanelUrl);
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                         request.Method = "POST";
                         request.ContentType = "application/json";
