@@ -2,7 +2,8 @@ using System.Data.SqlClient;
 
 namespace Flexiquote.Database
 {
-    // The setting of one ExternalSettingType: its row of the ExternalSettings table, read when first asked for.
+    // The setting of one ExternalSettingType: its row of the ExternalSettings table, read when first asked for, so that
+    // an unreachable database fails inside SendData's logged steps rather than where SendDataToServer is made.
     public class ExternalSettings
     {
         public enum ExternalSettingType { FQLastDatatoPanel }
