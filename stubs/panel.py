@@ -31,11 +31,11 @@ class Panel(BaseHTTPRequestHandler):
             self.answer(401)
 
     def do_POST(self):
-        record = json.loads(self.rfile.read(int(self.headers['Content-Length'])))
+        record = json.dumps(json.loads(self.rfile.read(int(self.headers['Content-Length']))))
         if self.path == API + 'panel/paneldata' and self.authorized():
             with open(sys.argv[3], 'a') as kept:
-                kept.write(json.dumps(record) + '\n')
-            print(json.dumps(record), flush=True)
+                kept.write(record + '\n')
+            print(record, flush=True)
             self.answer(200)
         else:
             self.answer(401)

@@ -47,6 +47,11 @@ def open_database(path):
     for name, f in [('DATEADD', dateadd), ('DATEDIFF', datediff), ('DATENAME', datename), ('GETDATE', lambda: text(datetime.datetime.now())),
                     ('YEAR', lambda v: date(v).year), ('MONTH', lambda v: date(v).month), ('DAY', lambda v: date(v).day)]:
         db.create_function(name, f.__code__.co_argcount, sql_function(f))
+    return db
+
+
+def create_tables(path):
+    db = sqlite3.connect(path, isolation_level=None)
     if not db.execute("SELECT 1 FROM sqlite_master").fetchone():
         with open(SCHEMA) as schema:
             db.executescript(schema.read())
@@ -54,7 +59,7 @@ def open_database(path):
         for table, in db.execute("SELECT name FROM sqlite_master WHERE type = 'table'").fetchall():
             for column in db.execute("SELECT name FROM pragma_table_info(?) WHERE type = 'datetime'", (table,)).fetchall():
                 db.execute("CREATE TRIGGER {0}_{1} AFTER INSERT ON {0} BEGIN UPDATE {0} SET {1} = datetime(NEW.{1}) WHERE rowid = NEW.rowid; END".format(table, column[0]))
-    return db
+    db.close()
 
 
 def token(kind, body):
@@ -145,7 +150,7 @@ class Connection(socketserver.StreamRequestHandler):
             self.wfile.write(struct.pack('>BBHHBB', 4, i + 4088 >= len(data), len(chunk) + 8, 0, 1, 0) + chunk)
 
 
-open_database(sys.argv[2]).close()
+create_tables(sys.argv[2])
 socketserver.ThreadingTCPServer.allow_reuse_address = True
 socketserver.ThreadingTCPServer.daemon_threads = True
 socketserver.ThreadingTCPServer(('127.0.0.1', int(sys.argv[1])), Connection).serve_forever()
