@@ -41,7 +41,11 @@ namespace Flexiquote.Database
                 cmd.Parameters.AddWithValue("@Property1", Property1);
                 cmd.Parameters.AddWithValue("@Property2", Property2);
                 cmd.Parameters.AddWithValue("@Property3", Property3);
-                cmd.ExecuteNonQuery();
+                if (cmd.ExecuteNonQuery() == 0)
+                {
+                    cmd.CommandText = "INSERT INTO ExternalSettings (SettingType, Property1, Property2, Property3) VALUES (@SettingType, @Property1, @Property2, @Property3)";
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
