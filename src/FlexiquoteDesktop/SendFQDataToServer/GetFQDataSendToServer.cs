@@ -113,14 +113,14 @@ namespace SendDailyFQData
                     SqlCommand cmdPO = SqlCon.PanelSQLConnection.CreateCommand();
                     if (getkey.Property1 == string.Empty)
                     {
-                        foreach (string ss in last12m)
+                        foreach (string monthYear in last12m)
                         {
                             data = new ServerData()
                             {
                                 companyName = companyName,
                                 userAgent = "FlexiQuote/"+FQVersion+"",
-                                year = ss.ToString().Substring(3),
-                                month = ss.ToString().Substring(0,2),
+                                year = monthYear.Substring(3),
+                                month = monthYear.Substring(0,2),
                                 quoteCount = "0",
                                 poCount = "0",
                                 miscQuoteCount = "0",
@@ -137,19 +137,19 @@ namespace SendDailyFQData
                         cmd.CommandType = System.Data.CommandType.Text;
                         cmd.CommandText = "SELECT YEAR(qtndate) [Year], MONTH(qtndate) [Month], COUNT(1) [qtnno] FROM quote1 where subquote = '0' and qtndate >= DATEADD(MONTH,-12,(DateAdd(DAY,-Day(GetDate())+1,GetDate()))) GROUP BY YEAR(qtndate), MONTH(qtndate), DATENAME(MONTH, qtndate) ORDER BY 1,2";
                         SqlDataReader dr = cmd.ExecuteReader();
-                        int totalDB = 0;
-                        string totalq = "";
+                        int monthIndex = 0;
+                        string monthKey = "";
                         int totalList = 0;
                         while (dr.Read())
                         {
                             if (dr[1].ToString().Length == 1)
                             {
-                                totalq = "0"+dr[1]+"/"+dr[0];
+                                monthKey = "0"+dr[1]+"/"+dr[0];
                             }
                             else
-                                totalq = dr[1] + "/" + dr[0];
-                            totalDB = last12m.IndexOf(totalq);
-                            ListOfData[totalDB].quoteCount = dr[2].ToString();
+                                monthKey = dr[1] + "/" + dr[0];
+                            monthIndex = last12m.IndexOf(monthKey);
+                            ListOfData[monthIndex].quoteCount = dr[2].ToString();
                             totalList++;
                             total += Convert.ToInt16(dr[2]);
                         }
@@ -160,19 +160,19 @@ namespace SendDailyFQData
                         cmdPO.CommandText = "SELECT YEAR(podate) [Year], MONTH(podate) [Month], COUNT(1) pono FROM order1 where podate >= DATEADD(MONTH,-12,(DateAdd(DAY,-Day(GetDate())+1,GetDate()))) GROUP BY YEAR(podate), MONTH(podate), DATENAME(MONTH, podate) ORDER BY 1,2";
                         SqlDataReader drPO = cmdPO.ExecuteReader();
                         List<string> listOf = new List<string>();
-                        int totalDBPO = 0;
-                        string totalqPO = "";
+                        int monthIndexPO = 0;
+                        string monthKeyPO = "";
                         int totalListPO = 0;
                         while (drPO.Read())
                         {
                             if (drPO[1].ToString().Length == 1)
                             {
-                                totalqPO = "0" + drPO[1] + "/" + drPO[0];
+                                monthKeyPO = "0" + drPO[1] + "/" + drPO[0];
                             }
                             else
-                                totalqPO = drPO[1] + "/" + drPO[0];
-                            totalDBPO = last12m.IndexOf(totalqPO);
-                            ListOfData[totalDBPO].poCount = drPO[2].ToString();
+                                monthKeyPO = drPO[1] + "/" + drPO[0];
+                            monthIndexPO = last12m.IndexOf(monthKeyPO);
+                            ListOfData[monthIndexPO].poCount = drPO[2].ToString();
                             totalListPO++;
                             totalPo += Convert.ToInt16(drPO[2]);
                         }
