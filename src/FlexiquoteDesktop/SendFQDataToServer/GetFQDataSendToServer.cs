@@ -70,7 +70,7 @@ namespace SendDailyFQData
             }
             catch (Exception ex)
             {
-                logger.RecordMessage("Error when getting Token from server: " + ex.Message.ToString(),Log.MessageType.Error);
+                logger.RecordMessage("Error when getting Token from server: " + ex.Message,Log.MessageType.Error);
                 return "unauthorized";
             }
         }
@@ -118,7 +118,7 @@ namespace SendDailyFQData
                             data = new ServerData()
                             {
                                 companyName = companyName,
-                                userAgent = "FlexiQuote/"+FQVersion+"",
+                                userAgent = "FlexiQuote/"+FQVersion,
                                 year = monthYear.Substring(3),
                                 month = monthYear.Substring(0,2),
                                 quoteCount = "0",
@@ -190,7 +190,7 @@ namespace SendDailyFQData
                             data = new ServerData()
                             {
                                 companyName = companyName,
-                                userAgent = "FlexiQuote/"+FQVersion+"",
+                                userAgent = "FlexiQuote/"+FQVersion,
                                 year = DateTime.Now.Year.ToString(),
                                 month = DateTime.Now.Month.ToString(),
                                 quoteCount = dr[0].ToString(),
@@ -226,7 +226,7 @@ namespace SendDailyFQData
                         }
                         mStream.Position = 0;
                         StreamReader jsonReader = new StreamReader(mStream);
-                        string msg = jsonReader.ReadToEnd().ToString().Replace("\\","");
+                        string msg = jsonReader.ReadToEnd().Replace("\\","");
                         byte[] bufferOuput = Encoding.UTF8.GetBytes(msg);
                         url = string.Format("{0}/AuditTrailApi/v1/panel/paneldata",FlexiquoteConnection.PanelUrl);
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -252,7 +252,7 @@ namespace SendDailyFQData
             }
             catch (Exception ex)
             {
-                logger.RecordMessage("Error when sending tata to Server: " + ex.Message.ToString(),Log.MessageType.Error);
+                logger.RecordMessage("Error when sending tata to Server: " + ex.Message,Log.MessageType.Error);
                 return false;
             }            
         }
